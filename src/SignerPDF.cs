@@ -31,7 +31,7 @@ public class SignerPDF
         /*Archivo temporal*/
         try
         {
-            pdfStamper = PdfStamper.CreateSignature(pdfReader, new FileStream(Target, FileMode.Create), '\0');
+            pdfStamper = PdfStamper.CreateSignature(pdfReader, new FileStream(Target, FileMode.Create), '\0', null, true);
         }
         catch (System.Exception ex)
         {
@@ -74,32 +74,32 @@ public class SignerPDF
 
             if (Cant_Firmas == 0)
             {
-                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(5, 5, 105, 125), PageSign, "Signature");
+                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(5, 5, 105, 125), PageSign, null);
             }
 
             if (Cant_Firmas == 1)
             {
-                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(110, 5, 210, 125), PageSign, "Signature");
+                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(110, 5, 210, 125), PageSign, null);
             }
 
             if (Cant_Firmas == 2)
             {
-                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(215, 5, 325, 125), PageSign, "Signature");
+                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(215, 5, 325, 125), PageSign, null);
             }
 
             if (Cant_Firmas == 3)
             {
-                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(330, 5, 430, 125), PageSign, "Signature");
+                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(330, 5, 430, 125), PageSign, null);
             }
 
             if (Cant_Firmas == 4)
             {
-                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(435, 5, 535, 125), PageSign, "Signature");
+                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(435, 5, 535, 125), PageSign, null);
             }
 
             if (Cant_Firmas == 5)
             {
-                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(540, 5, 640, 125), PageSign, "Signature");
+                ap.SetVisibleSignature(new iTextSharp.text.Rectangle(540, 5, 640, 125), PageSign, null);
             }
         }
 
