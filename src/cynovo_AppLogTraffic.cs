@@ -101,7 +101,7 @@ public class cynovo_AppLogTraffic
                 Obj_Param[4] = wTrash;
             }
             Str_Param[4] = "@stcTrash";
-            if (ProcessType != "EXTERNAL")
+            if (ProcessType == "EXTERNAL")
             {
                 Obj_Param[5] = wExternal + (wSize / 1024);
             }

@@ -409,7 +409,7 @@ namespace appDC
                         // The values are positional and must follow the column order of
                         // cynovo_ConfigDigit. The count passed to Insert_Element below must equal
                         // this array's length.
-                        set_Document = new Object[19];
+                        set_Document = new Object[22];
                         set_Document[0] = acpCompanyCode;
                         set_Document[1] = acpOfficeCode;
 
@@ -465,10 +465,14 @@ namespace appDC
                         {
                             set_Document[18] = "H";
                         }
+                        // cdCA_ID, cdRoot_ID y cdCRL_URL no se editan en esta página
+                        set_Document[19] = "";
+                        set_Document[20] = "";
+                        set_Document[21] = "";
 
                         cmInsertElement_app insertData = new cmInsertElement_app();
 
-                        insertData.Insert_Element(acpConnStr, set_Document, "cynovo_ConfigDigit", 19);
+                        insertData.Insert_Element(acpConnStr, set_Document, "cynovo_ConfigDigit", set_Document.Length);
                     }
                     // Si existe
                     else

@@ -685,6 +685,11 @@ namespace appDC
 
                     }
                 }
+                // Column 2 ("Nombre del PDF") shows the file's metadata.
+                if (col_currentIndex == 2)
+                {
+                    MetaData(contenido);
+                }
 
             }
             // refresh grid and verify canvas by status
