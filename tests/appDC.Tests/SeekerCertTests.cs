@@ -1,0 +1,20 @@
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+public class SeekerCertTests
+{
+    [Fact]
+    public void Seek_Certificate_answers_when_the_signer_has_no_certificate()
+    {
+        var seeker = new SeekerCert();
+
+        seeker.Seek_Certificate("99999999", "AC Inexistente", "", true, out X509Certificate2 cert, out string status);
+        Assert.Null(cert);
+        Assert.False(seeker.CertificateFound);
+        Assert.Equal("No hay un certificado para ese usuario y esa AC", status);
+
+        seeker.Seek_Certificate("99999999", "", "", true, out cert, out status);
+        Assert.Null(cert);
+        Assert.Equal("No hay un certificado para ese usuario", status);
+    }
+}
