@@ -100,7 +100,7 @@ class TdsSession
     void Send(byte[] data)
     {
         byte packetId = 1;
-        for (int offset = 0; offset < data.Length || offset == 0; offset += PacketSize - 8)
+        for (int offset = 0; ; offset += PacketSize - 8)
         {
             int length = Math.Min(PacketSize - 8, data.Length - offset);
             bool last = offset + length >= data.Length;
@@ -195,8 +195,7 @@ class TdsSession
             }
         }
 
-        Match catalog = Regex.Match(bare, @"\bsys\.columns\b", RegexOptions.IgnoreCase);
-        if (catalog.Success)
+        if (Regex.IsMatch(bare, @"\bsys\.columns\b", RegexOptions.IgnoreCase))
         {
             Match table = Regex.Match(sql, @"OBJECT_NAME\s*\(\s*c\.object_id\s*\)\s*=\s*(?:(@\w+)|N?'((?:[^']|'')*)')", RegexOptions.IgnoreCase);
             object tableName = table.Groups[1].Success ? parameters[table.Groups[1].Value] : table.Groups[2].Value.Replace("''", "'");
