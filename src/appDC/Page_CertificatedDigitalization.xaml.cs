@@ -178,6 +178,8 @@ namespace appDC
             catch (Exception Error)
             {
                 MessageBox.Show("ERROR. Se produjo un error leyendo secEmpresa" + Error.Message);
+                // Tabla vacía con la columna que se ordena, para que la página siga cargando
+                dt.Columns.Add("Nombre");
             }
 
             cbCompany.DisplayMemberPath = "Nombre";
@@ -447,7 +449,8 @@ namespace appDC
                     writer.PDFXConformance = PdfWriter.PDFA1B;
 
                     document.Open();
-                    writer.SetFullCompression();
+                    // PDF/A-1b no admite flujos de objetos: se comprime cada flujo, sin compresión completa
+                    writer.CompressionLevel = PdfStream.BEST_COMPRESSION;
 
                     // PDF/A-1b requires an output intent. This builds one around the sRGB ICC
                     // profile read from disk.
@@ -489,9 +492,9 @@ namespace appDC
 
                 else if ((items.Extension == ".txt") | (items.Extension == ".TXT"))
                 {
-                    // Text files are carried along unchanged. CopyTo throws if a file of that name
-                    // is already in OutputPDFA.
-                    items.CopyTo(OutputPDFA + items.Name);
+                    // Text files are carried along unchanged. One left in OutputPDFA by an unfinished
+                    // earlier run is replaced, as the PDFs are.
+                    items.CopyTo(OutputPDFA + items.Name, true);
                 }
             }
 
@@ -541,6 +544,7 @@ namespace appDC
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
                 X509Certificate2Collection collection = store.Certificates.Find(X509FindType.FindByIssuerName, tbSignerAC, true);
+                store.Close();
 
                 // One column per certificate holds the subject text. The row index follows the
                 // position of the certificate in the store collection.
@@ -662,10 +666,14 @@ namespace appDC
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
                 chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;
                 chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
-                // Any failure of Build is read only through exceptions. Its boolean result is not
-                // checked, so chain status problems do not reject the certificate here. Revocation
-                // is checked online for every element of the chain.
-                chain.Build(cert);
+                // A chain that does not build (expired, untrusted, broken or revoked) rejects the
+                // certificate. Revocation is checked online for every element of the chain.
+                if (!chain.Build(cert))
+                {
+                    retorno = false;
+                    ValidityError = "ERROR SEEK";
+                    DetailsError = chain.ChainStatus[0].StatusInformation;
+                }
             }
             catch (Exception Error)
             {
@@ -915,7 +923,7 @@ namespace appDC
 
                         // Realiza el llamado al afterpost final
                         Process.Start(acpSiteURL + "Gestion/CynovoF22DC.aspx?qsu=" + lbLoginName.Content.ToString() +
-                                                    "&qTitle=" + wTitle +
+                                                    "&qTitle=" + Uri.EscapeDataString(wTitle) +
                                                     "&qProtect=" + WebParam_protect +
                                                     "&qPermission=" + WebParam_permission +
                                                     "&qDC_ID=" + wID + "&qCompany=" + wCompany + "&qOffice=" + wOffice +
@@ -946,13 +954,13 @@ namespace appDC
                         // Inserta en cynovo_TrustAudit
                         string strTADate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') +
                                            DateTime.Now.Day.ToString().PadLeft(2, '0') + " " +
-                                           DateTime.Now.Hour.ToString() + ":" + DateTime.Now.Minute.ToString();
+                                           DateTime.Now.Hour.ToString().PadLeft(2, '0') + ":" + DateTime.Now.Minute.ToString().PadLeft(2, '0');
 
-                        // The availability date is today's month and day five years ahead, written
-                        // as yyyyMMdd without a time.
-                        int ex = DateTime.Now.Year + 5;
-                        string strTADateAvail = ex.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') +
-                                                DateTime.Now.Day.ToString().PadLeft(2, '0');
+                        // The availability date is today's date five years ahead (29 February gives
+                        // 28 February), written as yyyyMMdd without a time.
+                        DateTime ex = DateTime.Now.AddYears(5);
+                        string strTADateAvail = ex.Year.ToString() + ex.Month.ToString().PadLeft(2, '0') +
+                                                ex.Day.ToString().PadLeft(2, '0');
 
                         // Segundo bloque de trazabilidad - Total de controles de Seguridad de 8 bloques en Documentos en CynoVo v3 (to Legacy XML)
 
@@ -1027,6 +1035,8 @@ namespace appDC
             else
             {
                 wSelectedCert = false;
+                // Una excepción de SignNow llega aquí en e.Error
+                if (e.Error != null) { ErrorSign = e.Error.Message; }
                 MessageBox.Show("ERROR AL FIRMAR. " + ErrorSign);
 
                 buEnd.Visibility = Visibility.Visible;
@@ -1355,7 +1365,7 @@ namespace appDC
 
                     // Realiza el llamado al afterpost final
                     Process.Start(acpSiteURL + "Gestion/CynovoF22DC.aspx?qsu=" + lbLoginName.Content.ToString() +
-                                                "&qTitle=" + wTitle +
+                                                "&qTitle=" + Uri.EscapeDataString(wTitle) +
                                                 "&qProtect=" + WebParam_protect +
                                                 "&qPermission=" + WebParam_permission +
                                                 "&qDC_ID=" + wID + "&qCompany=" + wCompany + "&qOffice=" + wOffice + 
@@ -1384,11 +1394,11 @@ namespace appDC
                     // Inserta en cynovo_TrustAudit
                     string strTADate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') +
                                                DateTime.Now.Day.ToString().PadLeft(2, '0') + " " +
-                                               DateTime.Now.Hour.ToString() + ":" + DateTime.Now.Minute.ToString();
+                                               DateTime.Now.Hour.ToString().PadLeft(2, '0') + ":" + DateTime.Now.Minute.ToString().PadLeft(2, '0');
 
-                    int ex = DateTime.Now.Year + 5;
-                    string strTADateAvail = ex.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') +
-                                            DateTime.Now.Day.ToString().PadLeft(2, '0');
+                    DateTime ex = DateTime.Now.AddYears(5);
+                    string strTADateAvail = ex.Year.ToString() + ex.Month.ToString().PadLeft(2, '0') +
+                                            ex.Day.ToString().PadLeft(2, '0');
 
                     // Segundo bloque de trazabilidad - Total de controles de Seguridad de 8 bloques en Documentos en CynoVo v3 (to Legacy XML)
 

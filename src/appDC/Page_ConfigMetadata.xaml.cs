@@ -139,10 +139,11 @@ namespace appDC
             Obj_Param[0] = lbLoginName.Content.ToString();
 
             dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-            // Only the first role row is used. If the user has no row, indexing throws. This call
-            // sits outside the try block below, so the exception escapes the constructor and the
-            // page is never built.
-            acpRole = dsDB.Tables[0].Rows[0]["Rol"].ToString();
+            // Only the first role row is used. A user with no row has no role and sees the
+            // values read-only.
+            acpRole = "";
+            if (cmd.Cant > 0)
+            { acpRole = dsDB.Tables[0].Rows[0]["Rol"].ToString(); }
 
             // Only the SECOFR role gets the edit buttons and enabled fields. Everyone else sees
             // read-only values.
@@ -561,9 +562,9 @@ namespace appDC
                     set_Document = new Object[6];
                     set_Document[0] = acpCompanyCode;
                     set_Document[1] = acpOfficeCode;
-                    // The date is yyyyMMdd and the hour and minute are not padded. For example,
-                    // 9:05 on 5 March 2020 gives "20200305 9:5".
-                    set_Document[2] = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + DateTime.Now.Hour.ToString() + ":" + DateTime.Now.Minute.ToString();
+                    // The date is yyyyMMdd HH:mm. For example, 9:05 on 5 March 2020 gives
+                    // "20200305 09:05".
+                    set_Document[2] = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + " " + DateTime.Now.Hour.ToString().PadLeft(2, '0') + ":" + DateTime.Now.Minute.ToString().PadLeft(2, '0');
                     set_Document[3] = UserLog;
                     // The reason is cut to 100 characters, and the textbox itself is overwritten,
                     // so the user sees exactly what was stored.

@@ -240,6 +240,14 @@ namespace appDC
             {
                 // detect PDFs in ResourceShare
                 DirectoryInfo dirInfo = new DirectoryInfo(ResourceShare);
+                if (!dirInfo.Exists)
+                {
+                    Status_MD = false;
+                    lbInforma.Content = "No se ha detectado ningún proceso de digitalización";
+                    lbMsg.Foreground = Brushes.Red;
+                    lbMsg.Content = "No se encuentra la carpeta inicial de digitalización: " + ResourceShare;
+                    return;
+                }
                 // On Windows the "*.PDF" pattern also matches lowercase extensions. The extension
                 // check that follows is redundant with that match.
                 foreach (FileInfo fi in dirInfo.GetFiles("*.PDF"))
@@ -324,6 +332,7 @@ namespace appDC
                 sizeLimInfLargo = limAux;
                 sizeLimSupLargo = limAux2;
             }
+            landscape = false;
             foreach (FileInfo fi in files)
             {
                 if (fi.Extension.ToString().Contains("pdf") | fi.Extension.ToString().Contains("PDF"))
@@ -600,13 +609,13 @@ namespace appDC
 
         private string CheckConfigDigit(string FullName)
         {
-            // The landscape flag is reset for every file. After the loop in ShowGrid it reflects
-            // only the last file checked.
-            landscape = false;
+            // The landscape flag is reset once in ShowGrid, so after its loop it tells whether any
+            // file had the wrong size.
             string estado = "OK";
+            PdfReader PdfReader1 = null;
             try
             {
-                PdfReader PdfReader1 = new PdfReader(FullName);
+                PdfReader1 = new PdfReader(FullName);
                 // A file with no "Creator" entry throws here and falls to the catch, so it is
                 // reported as inaccessible rather than as wrong software.
                 string producer = PdfReader1.Info["Creator"].ToString();
@@ -646,6 +655,12 @@ namespace appDC
             {
                 estado = "Tamaño y/o Software inaccesible";
             }
+            finally
+            {
+                // Libera el archivo, que puede moverse a rechazados
+                if (PdfReader1 != null)
+                { PdfReader1.Close(); }
+            }
             return estado;
         }
         private void dgv_SelectedCellsChanged(object sender, SelectedCellsChangedEventArgs e)
@@ -672,15 +687,16 @@ namespace appDC
                     // and unreadable failures stay discarded.
                     if (item.Row.ItemArray[3].ToString().Contains("incorrecto") == false && item.Row.ItemArray[3].ToString().Contains("inaccesible") == false)
                     {
+                        // item.Row is the clicked file's row of dt_dgv, also when the grid is sorted
                         if (item.Row.ItemArray[1].ToString() == "Procesar")
                         {
-                            dt_dgv.Rows[row_index][1] = "Descartar";
-                            dt_dgv.Rows[row_index][3] = "Descartado por Control de Calidad";
+                            item.Row[1] = "Descartar";
+                            item.Row[3] = "Descartado por Control de Calidad";
                         }
                         else
                         {
-                            dt_dgv.Rows[row_index][1] = "Procesar";
-                            dt_dgv.Rows[row_index][3] = "OK";
+                            item.Row[1] = "Procesar";
+                            item.Row[3] = "OK";
                         }
 
                     }
@@ -738,9 +754,9 @@ namespace appDC
                     Canvas.SetTop(buAcceptOmit, 650);
                     buAcceptOmit.Visibility = Visibility.Visible;
                     buAccept.Visibility = Visibility.Hidden;
-                    // Omitting discarded files is offered only to the certifier. For quality
-                    // control the button is hidden again.
-                    if (ModeDC == "SIGNCATALOG")
+                    // Omitting discarded files is offered only to the certifier, once quality
+                    // control has passed (Flag_Control_First). Otherwise the button is hidden again.
+                    if (ModeDC == "SIGNCATALOG" && Flag_Control_First == true)
                     { }
                     else
                     { buAcceptOmit.Visibility = Visibility.Hidden;  }
@@ -748,7 +764,9 @@ namespace appDC
                 else
                 {
                     buAcceptOmit.Visibility = Visibility.Hidden;
-                    buAccept.Visibility = Visibility.Visible;
+                    // Como en ShowGrid: Aceptar solo para el certificador, después del control de calidad
+                    if (ModeDC == "SIGNCATALOG" && Flag_Control_First == true)
+                        buAccept.Visibility = Visibility.Visible;
                 }
             }
             catch (Exception ex)
@@ -781,6 +799,7 @@ namespace appDC
             { producer = PdfReader1.Info["Producer"].ToString(); }
             if (PdfReader1.Info.Contains("Keywords"))
             { keywords = PdfReader1.Info["Keywords"].ToString(); }
+            PdfReader1.Close();
 
             MessageBox.Show("Metadata del archivo: " + filename.ToUpper() + Environment.NewLine +
                 "-------------------------------------------------------------------------------" + Environment.NewLine +
