@@ -177,8 +177,8 @@ public class SeekerCert
         if (pUser != "" & pIssuerName == "")
         {
             Store.Open(OpenFlags.ReadOnly);
-            collection = Store.Certificates;
-            X509Certificate2Collection Certificates = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            X509Certificate2Collection Certificates = Store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            collection = Certificates;
 
             Data_Table = new string[collection.Count, 1];
 
@@ -233,6 +233,7 @@ public class SeekerCert
                 pStatus = "No hay un certificado para ese usuario";
             }
         }
+        Store.Close();
     }
     private static bool RevokeAnalize(Org.BouncyCastle.X509.X509Certificate certi)
     {
@@ -259,6 +260,8 @@ public class SeekerCert
         }
         catch (System.Exception)
         {
+            // Sin CRL que consultar no se puede afirmar que no está revocado
+            isRevoked = true;
         }
 
         return isRevoked;

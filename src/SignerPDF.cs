@@ -169,6 +169,7 @@ public class SignerPDF
     private static byte[] SignMsg(byte[] Message, X509Certificate2 SignerCertificate, bool Detached, String Source, string TSA)
     {
         CmsSigner signer;
+        Pkcs9AttributeObject pkcsTsa = null;
 
         if (TSA != "S/TSA")
         {
@@ -179,7 +180,7 @@ public class SignerPDF
 
                 byte[] timeStampToken = result.ToByteArray();
 
-                var pkcsTsa = new Pkcs9AttributeObject("1.2.840.113549.1.9.16.2.14", timeStampToken);
+                pkcsTsa = new Pkcs9AttributeObject("1.2.840.113549.1.9.16.2.14", timeStampToken);
             }
             catch (System.Exception)
             {
@@ -193,6 +194,10 @@ public class SignerPDF
         signer = new CmsSigner(SignerCertificate);
 
         signer.IncludeOption = X509IncludeOption.EndCertOnly;
+        if (pkcsTsa != null)
+        {
+            signer.UnsignedAttributes.Add(pkcsTsa);
+        }
 
         signedCms.ComputeSignature(signer, false);
 

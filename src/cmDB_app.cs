@@ -6,6 +6,15 @@ using System.Data.SqlClient;
 public class cmDB_app
 {
     public int Cant;
+
+    /// <summary>
+    /// Un nombre de Procedimiento no lleva espacios y se ejecuta como tal, con sus Parametros; una Sentencia es texto
+    /// </summary>
+    private static CommandType TipoComando(string StrSql)
+    {
+        return StrSql.Trim().IndexOfAny(new char[] { ' ', '\t', '\r', '\n' }) < 0 ? CommandType.StoredProcedure : CommandType.Text;
+    }
+
     /// <summary>
     /// Ejecuta Procedimientos o Sentencias y retorna la primera columna de la primera linea del Resultado
     /// </summary>
@@ -23,6 +32,7 @@ public class cmDB_app
             Cnx.Open();
 
             SqlCommand Sq = new SqlCommand(StrSql, Cnx);
+            Sq.CommandType = TipoComando(StrSql);
 
             for (int i = 0; i < Cant_Param; i++)
             {
@@ -52,6 +62,7 @@ public class cmDB_app
             Cnx.Open();
 
             SqlCommand Sq = new SqlCommand(StrSql, Cnx);
+            Sq.CommandType = TipoComando(StrSql);
 
             for (int i = 0; i < Cant_Param; i++)
             {
@@ -79,6 +90,7 @@ public class cmDB_app
             Cnx.Open();
 
             SqlCommand SqC = new SqlCommand(StrSql, Cnx);
+            SqC.CommandType = TipoComando(StrSql);
             DataSet DS;
 
             for (int i = 0; i < Cant_Param; i++)

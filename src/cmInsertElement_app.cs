@@ -37,6 +37,8 @@ public class cmInsertElement_app
         }
         catch (Exception)
         {
+            // El llamador informa el error: no se da por insertada una fila que no existe
+            throw;
         }
     }
 }

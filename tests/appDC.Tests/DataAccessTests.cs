@@ -48,15 +48,15 @@ public class DataAccessTests : IClassFixture<SqlServerStandIn>
     }
 
     [Fact]
-    public void Insert_Element_inserts_by_position_and_swallows_a_refused_statement()
+    public void Insert_Element_inserts_by_position_and_reports_a_refused_statement()
     {
         var insert = new cmInsertElement_app();
-        object[] audit = { "20200211 9:5", "SIGN_DSC", "A", "firmante", "CN=AC de Prueba", "20250211", "CN=AC de Prueba, O=Prueba", "Digitalización Certificada" };
+        object[] audit = { "20200211 09:05", "SIGN_DSC", "A", "firmante", "CN=AC de Prueba", "20250211", "CN=AC de Prueba, O=Prueba", "Digitalización Certificada" };
         insert.Insert_Element(connStr, audit, "cynovo_TrustAudit", 8);
 
-        // Con una cantidad menor que las columnas, el servidor rechaza la sentencia: ninguna fila, ninguna excepción
-        object[] other = { "20200212 10:0", "SIGN_DSC", "A", "otro", "CN=AC", "20250212", "CN=AC", "Digitalización Certificada" };
-        insert.Insert_Element(connStr, other, "cynovo_TrustAudit", 6);
+        // Con una cantidad menor que las columnas, el servidor rechaza la sentencia: ninguna fila, y el llamador lo sabe
+        object[] other = { "20200212 10:00", "SIGN_DSC", "A", "otro", "CN=AC", "20250212", "CN=AC", "Digitalización Certificada" };
+        Assert.Throws<SqlException>(() => insert.Insert_Element(connStr, other, "cynovo_TrustAudit", 6));
 
         var cmd = new cmDB_app();
         DataSet ds = cmd.dba_DataSet_Param(connStr, "SELECT * FROM cynovo_TrustAudit", 0, new string[0], new object[0]);

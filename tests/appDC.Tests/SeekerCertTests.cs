@@ -17,4 +17,24 @@ public class SeekerCertTests
         Assert.Null(cert);
         Assert.Equal("No hay un certificado para ese usuario", status);
     }
+
+    [Fact]
+    public void Seek_Certificate_by_signer_alone_passes_over_an_expired_certificate()
+    {
+        var expired = new X509Certificate2(SignerPDFTests.MakeBcCertificate("CN=Firmante Vencido, SERIALNUMBER=87654321", SignerPDFTests.MakeKeys(), false, -30).GetEncoded());
+        var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(expired);
+        try
+        {
+            new SeekerCert().Seek_Certificate("87654321", "", "", true, out X509Certificate2 cert, out string status);
+            Assert.Null(cert);
+            Assert.Equal("No hay un certificado para ese usuario", status);
+        }
+        finally
+        {
+            store.Remove(expired);
+            store.Close();
+        }
+    }
 }

@@ -1,4 +1,7 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -10,6 +13,8 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
+using Org.BouncyCastle.Utilities.Collections;
 using Org.BouncyCastle.X509;
 using Xunit;
 
@@ -28,20 +33,34 @@ public class SignerPDFTests
         return path;
     }
 
-    private static X509Certificate2 MakeCertificate()
+    internal static Org.BouncyCastle.X509.X509Certificate MakeBcCertificate(string subject, AsymmetricCipherKeyPair pair, bool timeStamping, int validDays = 365)
     {
-        var keys = new RsaKeyPairGenerator();
-        keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-        AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
-        var name = new X509Name("CN=Firmante de Prueba, SERIALNUMBER=12345678");
+        var name = new X509Name(subject);
         var generator = new X509V3CertificateGenerator();
+        if (timeStamping)
+        {
+            generator.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(KeyPurposeID.id_kp_timeStamping));
+        }
         generator.SetSerialNumber(BigInteger.ValueOf(1));
         generator.SetIssuerDN(name);
         generator.SetSubjectDN(name);
-        generator.SetNotBefore(System.DateTime.UtcNow.AddDays(-1));
-        generator.SetNotAfter(System.DateTime.UtcNow.AddYears(1));
+        generator.SetNotBefore(System.DateTime.UtcNow.AddDays(-400));
+        generator.SetNotAfter(System.DateTime.UtcNow.AddDays(validDays));
         generator.SetPublicKey(pair.Public);
-        Org.BouncyCastle.X509.X509Certificate cert = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
+        return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
+    }
+
+    internal static AsymmetricCipherKeyPair MakeKeys()
+    {
+        var keys = new RsaKeyPairGenerator();
+        keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+        return keys.GenerateKeyPair();
+    }
+
+    private static X509Certificate2 MakeCertificate()
+    {
+        AsymmetricCipherKeyPair pair = MakeKeys();
+        Org.BouncyCastle.X509.X509Certificate cert = MakeBcCertificate("CN=Firmante de Prueba, SERIALNUMBER=12345678", pair, false);
 
         Pkcs12Store store = new Pkcs12StoreBuilder()
             .SetKeyAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
@@ -54,6 +73,34 @@ public class SignerPDFTests
     }
 
     private static readonly X509Certificate2 Certificate = MakeCertificate();
+
+    // Una TSA (RFC 3161) en 127.0.0.1 que sella cada pedido con su propio certificado
+    private static string StartTsa()
+    {
+        AsymmetricCipherKeyPair pair = MakeKeys();
+        var tokens = new TimeStampTokenGenerator(pair.Private, MakeBcCertificate("CN=TSA de Prueba", pair, true), TspAlgorithms.Sha256, "1.2.3.4");
+        var responses = new TimeStampResponseGenerator(tokens, TspAlgorithms.Allowed);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        new Thread(() =>
+        {
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                var body = new MemoryStream();
+                context.Request.InputStream.CopyTo(body);
+                byte[] answer = responses.Generate(new TimeStampRequest(body.ToArray()), BigInteger.One, System.DateTime.UtcNow).GetEncoded();
+                context.Response.OutputStream.Write(answer, 0, answer.Length);
+                context.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
+        return url;
+    }
 
     [Fact]
     public void SignHashed_signs_a_pdf_that_verifies_and_reports_a_bad_target()
@@ -74,6 +121,19 @@ public class SignerPDFTests
         Assert.NotEqual("OK", status);
         Assert.False(string.IsNullOrEmpty(status));
         Assert.False(File.Exists(missing));
+    }
+
+    [Fact]
+    public void SignHashed_with_a_TSA_puts_its_time_stamp_token_in_the_signature()
+    {
+        string target = Path.Combine(dir, "sellado.pdf");
+        Assert.Equal("OK", new SignerPDF().SignHashed(MakePdf(), target, Certificate, "Razón", "Lugar", "A4BR", "", StartTsa(), 0));
+
+        var fields = new PdfReader(target).AcroFields;
+        PdfPkcs7 pkcs7 = fields.VerifySignature(fields.GetSignatureNames()[0]);
+        Assert.True(pkcs7.Verify());
+        Assert.NotNull(pkcs7.TimeStampToken);
+        Assert.Equal("CN=TSA de Prueba", pkcs7.TimeStampToken.SignerID.Issuer.ToString());
     }
 
     [Fact]
