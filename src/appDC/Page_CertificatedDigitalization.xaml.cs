@@ -1142,7 +1142,7 @@ namespace appDC
             // Controla los TXT
             arrfileinfos = dirMax.GetFiles("*.TXT");
             foreach (FileInfo file in arrfileinfos)
-            { file.CopyTo(DestPath + file.Name); }
+            { file.CopyTo(DestPath + file.Name, true); }
 
             // i counts the files whose signing was started, including one that failed and stopped
             // the loop. It is the number later shown as signed documents.
