@@ -667,7 +667,6 @@ namespace appDC
         {
             if (dgv.SelectedIndex != -1)
             {
-                int row_index = dgv.SelectedIndex;
                 // CurrentColumn is read by display index. Reordering the columns would change
                 // which click opens the file and which toggles the state.
                 int col_currentIndex = dgv.CurrentColumn.DisplayIndex;

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using iTextSharp.text;
@@ -14,7 +13,6 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tsp;
-using Org.BouncyCastle.Utilities.Collections;
 using Org.BouncyCastle.X509;
 using Xunit;
 
@@ -80,10 +78,7 @@ public class SignerPDFTests
         AsymmetricCipherKeyPair pair = MakeKeys();
         var tokens = new TimeStampTokenGenerator(pair.Private, MakeBcCertificate("CN=TSA de Prueba", pair, true), TspAlgorithms.Sha256, "1.2.3.4");
         var responses = new TimeStampResponseGenerator(tokens, TspAlgorithms.Allowed);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-        probe.Stop();
+        string url = "http://127.0.0.1:" + SqlServerStandIn.FreePort() + "/";
         var listener = new HttpListener();
         listener.Prefixes.Add(url);
         listener.Start();

@@ -24,10 +24,7 @@ public class SqlServerStandIn : IDisposable
         string dll = Directory.GetFiles(Path.Combine(root.FullName, "stubs", "SqlServerStandIn", "bin"), "SqlServerStandIn.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = FreePort();
 
         server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " \"" + Path.Combine(root.FullName, "db", "schema.sql") + "\"")
         {
@@ -39,6 +36,16 @@ public class SqlServerStandIn : IDisposable
             throw new InvalidOperationException("El stand-in de SQL Server no arrancó");
         }
         ConnStr = "Data Source=127.0.0.1," + port + ";Initial Catalog=cynovo;User ID=cynovo;Password=cynovo;Pooling=false";
+    }
+
+    /// <summary>A port of 127.0.0.1 that nothing listens on</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public void Dispose()
