@@ -5,7 +5,6 @@ using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Asn1;
 
 public class SeekerCert
 {
@@ -242,17 +241,14 @@ public class SeekerCert
         try
         {
             //Se obtiene la URI de la lista de certificados revocados a partir de la extensión CRLDistributionPoints
-            DerObjectIdentifier oid = new DerObjectIdentifier("2.5.29.31");
-            byte[] value = certi.GetExtensionValue(oid).GetEncoded();
+            byte[] value = certi.GetExtensionValue(X509Extensions.CrlDistributionPoints).GetEncoded();
             String obj = Encoding.UTF8.GetString(value);
             int inicio = obj.IndexOf("http");
-            int long_ = (obj.IndexOf(".crl") - inicio) + 4;
-            obj = obj.Substring(inicio, long_);
+            int largo = (obj.IndexOf(".crl") - inicio) + 4;
+            obj = obj.Substring(inicio, largo);
             // Se descarga la CRL.
             WebClient client = new WebClient();
-            byte[] crl = null;
-
-            crl = client.DownloadData(obj);
+            byte[] crl = client.DownloadData(obj);
 
             Org.BouncyCastle.X509.X509Crl lista = new X509CrlParser().ReadCrl(crl);
 

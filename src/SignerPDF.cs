@@ -141,7 +141,7 @@ public class SignerPDF
             Stream s = ap.RangeStream;
             int read = 0;
             byte[] buff = new byte[8192];
-            while ((read = s.Read(buff, 0, 8192)) > 0)
+            while ((read = s.Read(buff, 0, buff.Length)) > 0)
             {
                 sha.TransformBlock(buff, 0, read, buff, 0);
             }
@@ -180,7 +180,7 @@ public class SignerPDF
 
                 byte[] timeStampToken = result.ToByteArray();
 
-                pkcsTsa = new Pkcs9AttributeObject("1.2.840.113549.1.9.16.2.14", timeStampToken);
+                pkcsTsa = new Pkcs9AttributeObject(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken.Id, timeStampToken);
             }
             catch (System.Exception)
             {
