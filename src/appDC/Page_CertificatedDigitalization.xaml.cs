@@ -186,10 +186,8 @@ namespace appDC
             cbCompany.SelectedValuePath = "idEmpresa";
 
             DataView dv = dt.DefaultView;
-            dtDistinct = dv.ToTable();
             dv.Sort = "Nombre";
-            // Taking a table after setting Sort yields a copy already ordered by name. The earlier
-            // ToTable result is discarded.
+            // Taking a table after setting Sort yields a copy already ordered by name.
             dtDistinct = dv.ToTable();
 
             cbCompany.ItemsSource = dtDistinct.DefaultView;
@@ -267,14 +265,12 @@ namespace appDC
                         Obj_Param[2] = "%#CNTR%";
                         dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
 
-                        dt = new DataTable();
                         dt = dsDB.Tables[0];
 
                         cbContainerProcType.DisplayMemberPath = "docName";
                         cbContainerProcType.SelectedValuePath = "docContainerCode";
 
                         DataView dv1 = dt.DefaultView;
-                        dtDistinct = dv1.ToTable();
                         dv1.Sort = "docName";
                         dtDistinct = dv1.ToTable();
 
@@ -306,14 +302,12 @@ namespace appDC
                         }
                         else
                         {
-                            dt = new DataTable();
                             dt = dsDB.Tables[0];
 
                             cbContainerProcType.DisplayMemberPath = "Texto";
                             cbContainerProcType.SelectedValuePath = "Texto";
 
                             DataView dv1 = dt.DefaultView;
-                            dtDistinct = dv1.ToTable();
                             dv1.Sort = "Texto";
                             dtDistinct = dv1.ToTable();
 
@@ -406,16 +400,14 @@ namespace appDC
 
             dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
 
-            DataTable dt = new DataTable();
-            dt = dsDB.Tables[0];
+            DataTable dt = dsDB.Tables[0];
 
             cbOffice.DisplayMemberPath = "Nombre";
             cbOffice.SelectedValuePath = "idSucursal";
 
             DataView dv = dt.DefaultView;
-            DataTable dtDistinct = dv.ToTable();
             dv.Sort = "Nombre";
-            dtDistinct = dv.ToTable();
+            DataTable dtDistinct = dv.ToTable();
             cbOffice.ItemsSource = dtDistinct.DefaultView;
         }
 
@@ -556,9 +548,9 @@ namespace appDC
 
                 int ix = 0;
 
-                for (int i5 = 0; i5 < collection.Count; i5++)
+                for (int i = 0; i < collection.Count; i++)
                 {
-                    string[] NameParser = participante[i5, 0].Split(',');
+                    string[] NameParser = participante[i, 0].Split(',');
                     for (int j = 0; j < NameParser.Length; j++)
                     {
                         // A certificate matches when any part of its subject contains
@@ -567,7 +559,7 @@ namespace appDC
                         if (NameParser[j].Contains("SERIALNUMBER") && NameParser[j].Contains(mdSignerId.Trim()))
                         {
                             wFoundCert = true;
-                            ix = i5;
+                            ix = i;
                         }
                     }
                 }
@@ -689,16 +681,16 @@ namespace appDC
                     strIssuerD = chainItem.Certificate.Subject;
 
                     char[] charSeparators = new char[] { ',' };
-                    string[] strXXXX = strIssuerD.Split(charSeparators);
-                    for (int i = 0; i < strXXXX.Length; i++)
+                    string[] subjectParts = strIssuerD.Split(charSeparators);
+                    for (int i = 0; i < subjectParts.Length; i++)
                     {
                         // A chain element is treated as the declared issuing authority when the
                         // first comma-separated part of its subject, with "CN=" removed and
                         // trimmed, equals SignerAC. The inner loop only requires that some part
                         // contains "CN=", so the comparison always uses part [0].
-                        if (strXXXX[i].Contains("CN=") && strXXXX[0].ToString().Replace("CN=", "").Trim() == SignerAC)
+                        if (subjectParts[i].Contains("CN=") && subjectParts[0].Replace("CN=", "").Trim() == SignerAC)
                         {
-                            if (((X509SubjectKeyIdentifierExtension)(chainItem.Certificate.Extensions["2.5.29.14"])).SubjectKeyIdentifier.ToLower() != CA_ID)
+                            if (((X509SubjectKeyIdentifierExtension)(chainItem.Certificate.Extensions[Org.BouncyCastle.Asn1.X509.X509Extensions.SubjectKeyIdentifier.Id])).SubjectKeyIdentifier.ToLower() != CA_ID)
                             {
                                 retorno = false;
                                 ValidityError = "ERROR ID";
@@ -734,9 +726,9 @@ namespace appDC
                     var engineCRL = new Org.BouncyCastle.X509.X509CrlParser().ReadCrl(File.ReadAllBytes(ResourceShare + @"\" + lbEnvironment.Content + ".crl"));
                     // IsRevoked compares the signer certificate's serial number against the
                     // entries of the downloaded CRL.
-                    var retW = engineCRL.IsRevoked(bouncyCert);
+                    var isRevoked = engineCRL.IsRevoked(bouncyCert);
 
-                    if (retW)
+                    if (isRevoked)
                     {
                         retorno = false;
                         ValidityError = "REVOKED";
@@ -958,9 +950,9 @@ namespace appDC
 
                         // The availability date is today's date five years ahead (29 February gives
                         // 28 February), written as yyyyMMdd without a time.
-                        DateTime ex = DateTime.Now.AddYears(5);
-                        string strTADateAvail = ex.Year.ToString() + ex.Month.ToString().PadLeft(2, '0') +
-                                                ex.Day.ToString().PadLeft(2, '0');
+                        DateTime dateAvail = DateTime.Now.AddYears(5);
+                        string strTADateAvail = dateAvail.Year.ToString() + dateAvail.Month.ToString().PadLeft(2, '0') +
+                                                dateAvail.Day.ToString().PadLeft(2, '0');
 
                         // Segundo bloque de trazabilidad - Total de controles de Seguridad de 8 bloques en Documentos en CynoVo v3 (to Legacy XML)
 
@@ -983,10 +975,9 @@ namespace appDC
 
                         set_8_Document[7] = "Digitalización Certificada";
 
-                        cmInsertElement_app cmd_1 = new cmInsertElement_app();
+                        cmInsertElement_app insertAudit = new cmInsertElement_app();
                         // The eight values are inserted in slot order into cynovo_TrustAudit.
-                        // The trailing 8 is the element count and must match the array length.
-                        cmd_1.Insert_Element(acpConnStr, set_8_Document, "cynovo_TrustAudit", 8);
+                        insertAudit.Insert_Element(acpConnStr, set_8_Document, "cynovo_TrustAudit", set_8_Document.Length);
 
                         // Vacia los directorios de Input/Output
                         DirectoryInfo dirBF_In = new DirectoryInfo(tbSignMassiveDir);
@@ -1052,10 +1043,10 @@ namespace appDC
             // Exporta el certificado
             X509Certificate2 cert = new X509Certificate2(certSelected.Handle);
 
-            Byte[] pwdBytes = cert.RawData;
+            Byte[] rawBytes = cert.RawData;
             // A second certificate object is built from the public bytes and given the private key
             // of the selected certificate. Signing below uses certSelected directly.
-            X509Certificate2 securecert = new X509Certificate2(new X509Certificate2(pwdBytes, "", X509KeyStorageFlags.UserKeySet));
+            X509Certificate2 securecert = new X509Certificate2(new X509Certificate2(rawBytes, "", X509KeyStorageFlags.UserKeySet));
             securecert.PrivateKey = cert.PrivateKey;
 
             // Separa la ruta de los archivos de Salida y de Entrada
@@ -1069,8 +1060,7 @@ namespace appDC
             DirectoryInfo dirMax = new DirectoryInfo(SourcePath);
             int CantMax = dirMax.GetFiles().Length;
 
-            FileInfo[] arrfileinfos = null;
-            arrfileinfos = dirMax.GetFiles("*.PDF");
+            FileInfo[] arrfileinfos = dirMax.GetFiles("*.PDF");
 
             // Contros de aumento de los PDFs procesados para Log
             Total_PDFsigned = arrfileinfos.Length;
@@ -1104,20 +1094,17 @@ namespace appDC
 
                 try
                 {
-                    string wFileName = file.Name; // Toma nombre completo
-                    int lenFileName = file.Name.Length;
-
-                    string source_dir, dest_dir, tmpfn;
+                    string source_file, dest_file, tmpfn;
 
                     tmpfn = file.Name; //Toma solo el nombre del archivo
-                    source_dir = SourcePath + "\\" + tmpfn;
+                    source_file = SourcePath + "\\" + tmpfn;
 
-                    dest_dir = DestPath + "\\" + tmpfn;
+                    dest_file = DestPath + "\\" + tmpfn;
 
                     // Firma con el certificado seleccionado
-                    SignerPDF SpPDFx = new SignerPDF();
+                    SignerPDF signerPDF = new SignerPDF();
 
-                    string wError = SpPDFx.SignHashed(source_dir, dest_dir, certSelected, SignReason, SignLocation, "A4BR", "", pTSA, 1);
+                    string wError = signerPDF.SignHashed(source_file, dest_file, certSelected, SignReason, SignLocation, "A4BR", "", pTSA, 1);
 
                     if (wError != "OK")
                     {
@@ -1198,15 +1185,15 @@ namespace appDC
                     lbMsg.Foreground = Brushes.Green;
                     lbMsg.Content = "El proceso ha sido cancelado, dejando pistas de auditoría.";
 
-                    cynovo_AppLogTraffic log1 = new cynovo_AppLogTraffic();
-                    log1.Log_File(acpCompanyCode, acpOfficeCode, lbLoginName.Content.ToString(), "DIGIT.CERTIFIED",
+                    cynovo_AppLogTraffic log = new cynovo_AppLogTraffic();
+                    log.Log_File(acpCompanyCode, acpOfficeCode, lbLoginName.Content.ToString(), "DIGIT.CERTIFIED",
                                   "ID: " + wID + ". Cancelado por el usuario", "", 0);
 
                 }
-                catch (Exception Error2)
+                catch (Exception Error)
                 {
                     lbMsg.Foreground = Brushes.Red;
-                    lbMsg.Content = "(A) Error actualizando datos de Referencia. " + Error2.Message;
+                    lbMsg.Content = "(A) Error actualizando datos de Referencia. " + Error.Message;
                 }
 
 
@@ -1224,10 +1211,10 @@ namespace appDC
                     { items.Delete(); }
 
                 }
-                catch (Exception Error2)
+                catch (Exception Error)
                 {
                     lbMsg.Foreground = Brushes.Red;
-                    lbMsg.Content = "(B) Error borrando carpetas de trabajo. " + Error2.Message;
+                    lbMsg.Content = "(B) Error borrando carpetas de trabajo. " + Error.Message;
                 }
 
 
@@ -1247,8 +1234,8 @@ namespace appDC
         // Evento de salida
         public void gfOut(object sender, RoutedEventArgs e)
         {
-            // The shown code only ever sets FlagCancelProcess to true, so this exit always
-            // refuses. Leaving goes through Finalizar or a confirmed cancellation.
+            // FlagCancelProcess is only ever set to true, so this exit always refuses. Leaving
+            // goes through Finalizar or a confirmed cancellation.
             if (FlagCancelProcess) { MessageBox.Show("Proceso en curso. No puede abandonar la sesión, debe continuar o anular", "DIGITALIZACIÓN CERTIFICADA"); }
             else { Application.Current.Shutdown(); }
         }
@@ -1396,9 +1383,9 @@ namespace appDC
                                                DateTime.Now.Day.ToString().PadLeft(2, '0') + " " +
                                                DateTime.Now.Hour.ToString().PadLeft(2, '0') + ":" + DateTime.Now.Minute.ToString().PadLeft(2, '0');
 
-                    DateTime ex = DateTime.Now.AddYears(5);
-                    string strTADateAvail = ex.Year.ToString() + ex.Month.ToString().PadLeft(2, '0') +
-                                            ex.Day.ToString().PadLeft(2, '0');
+                    DateTime dateAvail = DateTime.Now.AddYears(5);
+                    string strTADateAvail = dateAvail.Year.ToString() + dateAvail.Month.ToString().PadLeft(2, '0') +
+                                            dateAvail.Day.ToString().PadLeft(2, '0');
 
                     // Segundo bloque de trazabilidad - Total de controles de Seguridad de 8 bloques en Documentos en CynoVo v3 (to Legacy XML)
 
@@ -1419,8 +1406,8 @@ namespace appDC
 
                     set_8_Document[7] = "Digitalización Certificada";
 
-                    cmInsertElement_app cmd_1 = new cmInsertElement_app();
-                    cmd_1.Insert_Element(acpConnStr, set_8_Document, "cynovo_TrustAudit", 8);
+                    cmInsertElement_app insertAudit = new cmInsertElement_app();
+                    insertAudit.Insert_Element(acpConnStr, set_8_Document, "cynovo_TrustAudit", set_8_Document.Length);
 
                     // Vacia los directorios de Input/Output
                     DirectoryInfo dirBF_In = new DirectoryInfo(tbSignMassiveDir);
