@@ -66,11 +66,11 @@ namespace appDC
             // the application properties below.
             acpVersion = "appDC " + "2019.12.25";
 
-            BitmapImage bi3 = new BitmapImage();
-            bi3.BeginInit();
-            bi3.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
-            bi3.EndInit();
-            ImageClient.Source = bi3;
+            BitmapImage bitmapSiteSymbol = new BitmapImage();
+            bitmapSiteSymbol.BeginInit();
+            bitmapSiteSymbol.UriSource = new Uri(acpSiteURL + "LogoClienteServices.png", UriKind.Absolute);
+            bitmapSiteSymbol.EndInit();
+            ImageClient.Source = bitmapSiteSymbol;
             lbVersion.Content = acpVersion;
             // logo
             acpSiteURL = (string)Application.Current.Properties["acpSiteURL"];
@@ -207,8 +207,7 @@ namespace appDC
                         { sizePDF = "595x842"; }
                         if (size.Trim() == "OF")
                         { sizePDF = "608x1005"; }
-                        string[] strsplit = new string[2];
-                        strsplit = sizePDF.Split('x');
+                        string[] strsplit = sizePDF.Split('x');
                         // Each limit is the reference size ±3%, truncated by the int cast. For A4
                         // (595x842) the width range is 577..612 and the height range is 816..867.
                         // For OF (608x1005) the width range is 589..626 and the height range is
@@ -252,12 +251,11 @@ namespace appDC
                 // check that follows is redundant with that match.
                 foreach (FileInfo fi in dirInfo.GetFiles("*.PDF"))
                 {
-                    if (fi.Extension.ToString().Contains("pdf") | fi.Extension.ToString().Contains("PDF"))
+                    if (fi.Extension.Contains("pdf") | fi.Extension.Contains("PDF"))
                     {
-                        FileInfo _fi = new FileInfo(ResourceShare + "\\" + fi.Name);
                         // The creation date of the first PDF found is shown. A non-empty label is
                         // then taken to mean PDFs exist.
-                        lbInforma.Content = _fi.CreationTime.ToShortDateString();
+                        lbInforma.Content = fi.CreationTime.ToShortDateString();
                         break;
                     }
                 }
@@ -317,25 +315,24 @@ namespace appDC
             dgv.Columns.Add(column4);
 
             DirectoryInfo dirInfo = new DirectoryInfo(ResourceShare);
-            FileInfo[] files = null;
-            files = dirInfo.GetFiles("*.PDF");
+            FileInfo[] files = dirInfo.GetFiles("*.PDF");
             Total_PDF = files.Length;
 
             // For "H" orientation the width and height limits are swapped. ShowGrid is called only
             // from the constructor. A second call on the same page would swap them back.
             if (mdOrientation == "H")
             {
-                int limAux = sizeLimInfAncho;
-                int limAux2 = sizeLimSupAncho;
+                int limInfAncho = sizeLimInfAncho;
+                int limSupAncho = sizeLimSupAncho;
                 sizeLimInfAncho = sizeLimInfLargo;
                 sizeLimSupAncho = sizeLimSupLargo;
-                sizeLimInfLargo = limAux;
-                sizeLimSupLargo = limAux2;
+                sizeLimInfLargo = limInfAncho;
+                sizeLimSupLargo = limSupAncho;
             }
             landscape = false;
             foreach (FileInfo fi in files)
             {
-                if (fi.Extension.ToString().Contains("pdf") | fi.Extension.ToString().Contains("PDF"))
+                if (fi.Extension.Contains("pdf") | fi.Extension.Contains("PDF"))
                 {
                     DataRow drow = dt_dgv.NewRow();
                     drow["DI"] = "Ver Archivo";
@@ -409,8 +406,8 @@ namespace appDC
         }
         private void buCancel_Click(object sender, RoutedEventArgs e)
         {
-            Uri uri2 = new Uri("Page_Principal.xaml", UriKind.Relative);
-            NavigationService.Navigate(uri2);
+            Uri myUri = new Uri("Page_Principal.xaml", UriKind.Relative);
+            NavigationService.Navigate(myUri);
         }
 
         private void buAccept_Click(object sender, RoutedEventArgs e)
@@ -508,8 +505,8 @@ namespace appDC
                             if (log.Length > 50)
                             { log = log.Substring(0, 50); }
 
-                            cynovo_AppLogTraffic cynovo_AppLogTraffic = new cynovo_AppLogTraffic();
-                            cynovo_AppLogTraffic.Log_File(acpCompanyCode, acpOfficeCode, lbLoginName.Content.ToString(), "DIGIT.CERTIFIED", log, obs, lenPDF);
+                            cynovo_AppLogTraffic logTraffic = new cynovo_AppLogTraffic();
+                            logTraffic.Log_File(acpCompanyCode, acpOfficeCode, lbLoginName.Content.ToString(), "DIGIT.CERTIFIED", log, obs, lenPDF);
 
                             // delete source file
                             filePDF.Delete();
@@ -563,8 +560,8 @@ namespace appDC
                         // The PDF count times 1024 is passed in the length argument of the
                         // start-of-batch log entry.
                         Total_PDF = Total_PDF * 1024;
-                        cynovo_AppLogTraffic cynovo_AppLogTraffic2 = new cynovo_AppLogTraffic();
-                        cynovo_AppLogTraffic2.Log_File(acpCompanyCode, acpOfficeCode, lbLoginName.Content.ToString(),
+                        cynovo_AppLogTraffic logTraffic = new cynovo_AppLogTraffic();
+                        logTraffic.Log_File(acpCompanyCode, acpOfficeCode, lbLoginName.Content.ToString(),
                         "DIGIT.CERTIFIED", "ID: " + BatchID.ToString() + ". Proceso Iniciado", "", Total_PDF);
 
                     }
@@ -584,8 +581,8 @@ namespace appDC
         {
             if (ModeDC == "QCONTROL")
             {
-                Uri uri3 = new Uri("Page_Principal.xaml", UriKind.Relative);
-                NavigationService.Navigate(uri3);
+                Uri myUri = new Uri("Page_Principal.xaml", UriKind.Relative);
+                NavigationService.Navigate(myUri);
             }
             if (ModeDC == "SIGNCATALOG")
             {
@@ -612,16 +609,16 @@ namespace appDC
             // The landscape flag is reset once in ShowGrid, so after its loop it tells whether any
             // file had the wrong size.
             string estado = "OK";
-            PdfReader PdfReader1 = null;
+            PdfReader pdfReader = null;
             try
             {
-                PdfReader1 = new PdfReader(FullName);
+                pdfReader = new PdfReader(FullName);
                 // A file with no "Creator" entry throws here and falls to the catch, so it is
                 // reported as inaccessible rather than as wrong software.
-                string producer = PdfReader1.Info["Creator"].ToString();
+                string producer = pdfReader.Info["Creator"].ToString();
 
                 // Only page 1 is measured. Later pages are never checked against the size limits.
-                var pageSize = PdfReader1.GetPageSize(1);
+                var pageSize = pdfReader.GetPageSize(1);
 
                 // The width is rounded before the comparison. A width of 612.4 rounds to 612 and
                 // passes the A4 upper limit, while 612.6 rounds to 613 and fails.
@@ -658,8 +655,8 @@ namespace appDC
             finally
             {
                 // Libera el archivo, que puede moverse a rechazados
-                if (PdfReader1 != null)
-                { PdfReader1.Close(); }
+                if (pdfReader != null)
+                { pdfReader.Close(); }
             }
             return estado;
         }
@@ -674,11 +671,11 @@ namespace appDC
                 int sel_col_index = dgv.CurrentCell.Column.DisplayIndex;
                 string contenido = item.Row.ItemArray[sel_col_index].ToString();
                 // Column 2 holds the PDF file name, relative to ResourceShare.
-                string value_rut = item.Row.ItemArray[2].ToString();
+                string fileName = item.Row.ItemArray[2].ToString();
 
                 if (col_currentIndex == 0)
                 {
-                    Display(value_rut);
+                    Display(fileName);
                 }
                 if (col_currentIndex == 1)
                 {
@@ -734,16 +731,16 @@ namespace appDC
 
                 dt_dgv.Clear();
                 ExistBadFile = false;
-                foreach (DataRow row2 in dt_dgv_refresh.Rows)
+                foreach (DataRow row in dt_dgv_refresh.Rows)
                 {
-                    DataRow drow2 = dt_dgv.NewRow();
-                    drow2[0] = row2[0];
-                    drow2[1] = row2[1];
-                    drow2[2] = row2[2];
-                    drow2[3] = row2[3];
-                    dt_dgv.Rows.Add(drow2);
+                    DataRow drow = dt_dgv.NewRow();
+                    drow[0] = row[0];
+                    drow[1] = row[1];
+                    drow[2] = row[2];
+                    drow[3] = row[3];
+                    dt_dgv.Rows.Add(drow);
 
-                    if (drow2[3].ToString() != "OK")
+                    if (drow[3].ToString() != "OK")
                     { ExistBadFile = true; }
                 }
 
@@ -775,7 +772,7 @@ namespace appDC
         }
         private void MetaData(string filename)
         {
-            PdfReader PdfReader1 = new PdfReader(ResourceShare + "\\" + filename);
+            PdfReader pdfReader = new PdfReader(ResourceShare + "\\" + filename);
             string author = "";
             string creationdate_str = "";
             string creationdate = "";
@@ -783,22 +780,22 @@ namespace appDC
             string producer = "";
             string keywords = "";
 
-            if (PdfReader1.Info.Contains("Author"))
-            { author = PdfReader1.Info["Author"].ToString(); }
-            if (PdfReader1.Info.Contains("CreationDate"))
+            if (pdfReader.Info.Contains("Author"))
+            { author = pdfReader.Info["Author"].ToString(); }
+            if (pdfReader.Info.Contains("CreationDate"))
             {
-                creationdate_str = PdfReader1.Info["CreationDate"].ToString();
+                creationdate_str = pdfReader.Info["CreationDate"].ToString();
                 // This assumes the PDF date form "D:YYYYMMDDHHmm…". For example,
                 // "D:20191225093000" shows as "25/12/2019 09:30". A shorter value throws.
                 creationdate = creationdate_str.Substring(8, 2) + "/" + creationdate_str.Substring(6, 2) + "/" + creationdate_str.Substring(2, 4) + " " + creationdate_str.Substring(10, 2) + ":" + creationdate_str.Substring(12, 2);
             }
-            if (PdfReader1.Info.Contains("Creator"))
-            { creator = PdfReader1.Info["Creator"].ToString(); }
-            if (PdfReader1.Info.Contains("Producer"))
-            { producer = PdfReader1.Info["Producer"].ToString(); }
-            if (PdfReader1.Info.Contains("Keywords"))
-            { keywords = PdfReader1.Info["Keywords"].ToString(); }
-            PdfReader1.Close();
+            if (pdfReader.Info.Contains("Creator"))
+            { creator = pdfReader.Info["Creator"].ToString(); }
+            if (pdfReader.Info.Contains("Producer"))
+            { producer = pdfReader.Info["Producer"].ToString(); }
+            if (pdfReader.Info.Contains("Keywords"))
+            { keywords = pdfReader.Info["Keywords"].ToString(); }
+            pdfReader.Close();
 
             MessageBox.Show("Metadata del archivo: " + filename.ToUpper() + Environment.NewLine +
                 "-------------------------------------------------------------------------------" + Environment.NewLine +
@@ -833,8 +830,8 @@ namespace appDC
 
         private void buControlCancel_Click(object sender, RoutedEventArgs e)
         {
-            Uri uri2 = new Uri("Page_Principal.xaml", UriKind.Relative);
-            NavigationService.Navigate(uri2);
+            Uri myUri = new Uri("Page_Principal.xaml", UriKind.Relative);
+            NavigationService.Navigate(myUri);
         }
 
         private void buControlAccept_Click(object sender, RoutedEventArgs e)
