@@ -580,7 +580,7 @@ namespace appDC
                     // The audit row is written only after the insert or update has returned
                     // without an exception. If the audit insert fails, the metadata change is
                     // kept.
-                    insertAudit.Insert_Element(acpConnStr, set_Document, "cynovo_MetaDataAudit", 6);
+                    insertAudit.Insert_Element(acpConnStr, set_Document, "cynovo_MetaDataAudit", set_Document.Length);
                     // With Modificar already hidden, a further change on this page is not possible
                     // after a successful save.
                     buConfirm.Visibility = Visibility.Hidden;
